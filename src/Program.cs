@@ -64,16 +64,16 @@ namespace GMFEncrypt
                 using (AesManaged aes = GetAes())
                 using (ICryptoTransform encryptor = aes.CreateEncryptor())
                 using (CryptoStream encryptStream = new CryptoStream(ms, encryptor, CryptoStreamMode.Read))
-                using (MemoryStream resultStream2 = new MemoryStream())
+                using (MemoryStream resultStream = new MemoryStream())
                 {
-                    encryptStream.CopyTo(resultStream2);
+                    encryptStream.CopyTo(resultStream);
 
-                    resultStream2.Position = 0;
+                    resultStream.Position = 0;
                     using (FileStream outputFile = new FileStream(args[1], FileMode.Create, FileAccess.Write))
                     {
                         outputFile.Write(headerBytes, 0, 4);
 
-                        byte[] resultArray = resultStream2.ToArray();
+                        byte[] resultArray = resultStream.ToArray();
                         outputFile.Write(resultArray, 0, (int)dataLen);
                         return 0;
                     }
