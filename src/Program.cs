@@ -83,14 +83,13 @@ namespace GMFEncrypt
 
         static AesManaged GetAes()
         {
-            byte[] aesKey = ENC_KEY;
             byte[] aesIV = new byte[16];
             Array.Clear(aesIV, 0, aesIV.Length);
 
             return new AesManaged
             {
                 KeySize = 256,
-                Key = aesKey,
+                Key = ENC_KEY,
                 IV = aesIV,
                 BlockSize = 128,
                 Mode = CipherMode.ECB,
